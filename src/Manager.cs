@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Coroutines
 {
@@ -139,7 +140,7 @@ namespace Coroutines
         {
             if (coroutines != null)
             {
-                foreach (Entry entry in coroutines)
+                foreach (Entry entry in coroutines.Concat(bufferedAdd))
                 {
                     if (entry.Item == coroutine)
                     {

@@ -137,6 +137,15 @@ namespace Coroutines.Tests
             Assert.Equal(1, finalized);
             Assert.Equal(0, m.RunningCount);
             ((ICoroutineID)null).Stop();
+
+            // Stopped before its first Tick: it never steps and still leaves the running set.
+            ICoroutineID early = m.StartCoroutine(Steps(log, "b", 5), i => finalized++);
+            early.Stop();
+            m.Tick();
+            m.Tick();
+            Assert.Equal(new[] { "a0" }, log);
+            Assert.Equal(2, finalized);
+            Assert.Equal(0, m.RunningCount);
         }
 
         [Fact]
