@@ -93,6 +93,7 @@ namespace Coroutines
                 }
                 catch (Exception e)
                 {
+                    Stop();
                     throw new CoroutineException("An exception was thrown during a wait condition ("
                                                  + waitInstruction.ToString() + ") returned from coroutine " + id + ".\n"
                                                  + e);
@@ -108,6 +109,7 @@ namespace Coroutines
 
             // Any other yielded type is rejected, so for example yielding an int stops the routine
             // with an exception rather than being ignored.
+            Stop();
             throw new CoroutineException("Unknown return value from coroutine " + id + ". Return type was " + current.Current.GetType().FullName);
         }
 

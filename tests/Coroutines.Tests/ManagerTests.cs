@@ -252,7 +252,12 @@ namespace Coroutines.Tests
             var m = new Manager("test");
             m.StartCoroutine(body);
             m.Tick();
-            return Assert.Throws<CoroutineException>(() => m.Tick());
+            CoroutineException e = Assert.Throws<CoroutineException>(() => m.Tick());
+
+            // The failed routine is stopped, so the next Tick does not fail again.
+            m.Tick();
+            Assert.Equal(0, m.RunningCount);
+            return e;
         }
 
         private static IEnumerator Throws()
