@@ -27,7 +27,7 @@ namespace Coroutines
         int nextID;
 
         /// <summary>
-        /// One flag per CoroutineLayer value, sized 10 to match _NumLayers.
+        /// One flag per CoroutineLayer value.
         /// </summary>
         bool[] pausedLayers;
         public bool GetPause(CoroutineLayer layer)
@@ -64,7 +64,7 @@ namespace Coroutines
             coroutines = new HashSet<Entry>();
             bufferedAdd = new List<Entry>();
             bufferedRemove = new List<Entry>();
-            pausedLayers = new bool[10];
+            pausedLayers = new bool[(int)CoroutineLayer._NumLayers];
 
             Name = name;
             nextID = 0;
