@@ -32,8 +32,7 @@ namespace Coroutines
         bool[] pausedLayers;
         public bool GetPause(CoroutineLayer layer)
         {
-            bool ret = pausedLayers[(int)layer];
-            return ret;
+            return pausedLayers[(int)layer];
         }
         public void SetPause(CoroutineLayer layer, bool val)
         {
